@@ -9,6 +9,7 @@ using Xunit;
 public class PluginTests
 {
     private static readonly Vector3 Outside = new Vector3(10f, 0f, 3f);
+    private const string WalkieMessage = "BackroomsExitBeacon.WalkieStatic";
 
     /// <summary>Loads the plugin before the first test and starts each test with an empty log.</summary>
     public PluginTests() { Game.TakeLog(); }
@@ -172,6 +173,8 @@ public class PluginTests
         mine.isBeingUsed = theirs.isBeingUsed = true;
         var sent = NetworkManager.Singleton.CustomMessagingManager.sent;
         sent.Clear();
+        // Each sent message as "client:payload".
+        string[] Sent() { return sent.Select(m => m.clientId + ":" + string.Join(",", m.payload)).ToArray(); }
 
         mine.ItemActivate(true, true);
         Engine.Frame(Round.Frame);
@@ -182,14 +185,14 @@ public class PluginTests
             Assert.Equal(0.6f, Round.Static(w).volume);
             Assert.Equal(w.startTransmissionSFX, w.thisAudio.playedOneShots);
         }
-        Assert.Equal(new[] { "1:0,1", "2:0,1" }, sent.Select(m => m.clientId + ":" + string.Join(",", m.payload)));
+        Assert.Equal(new[] { "1:0,1", "2:0,1" }, Sent());
 
         sent.Clear();
         mine.ItemActivate(true, false);
         Engine.Frame(Round.Frame);
         Assert.False(Round.Static(mine).isPlaying);
         Assert.Equal(mine.stopTransmissionSFX[0], mine.thisAudio.playedOneShots.Last());
-        Assert.Equal(new[] { "1:0,0", "2:0,0" }, sent.Select(m => m.clientId + ":" + string.Join(",", m.payload)));
+        Assert.Equal(new[] { "1:0,0", "2:0,0" }, Sent());
     }
 
     [Fact]
@@ -201,16 +204,16 @@ public class PluginTests
         CustomMessagingManager messaging = NetworkManager.Singleton.CustomMessagingManager;
         messaging.sent.Clear();
 
-        messaging.Receive("BackroomsExitBeacon.WalkieStatic", 1, new byte[] { 1, 1 });
+        messaging.Receive(WalkieMessage, 1, new byte[] { 1, 1 });
         Engine.Frame(Round.Frame);
         Assert.True(Round.Static(mine).isPlaying);
         Assert.Equal(new ulong[] { 2 }, messaging.sent.Select(m => m.clientId));
-        messaging.Receive("BackroomsExitBeacon.WalkieStatic", 1, new byte[] { 1, 0 });
+        messaging.Receive(WalkieMessage, 1, new byte[] { 1, 0 });
         Engine.Frame(Round.Frame);
         Assert.False(Round.Static(mine).isPlaying);
 
         Game.TakeLog();
-        messaging.Receive("BackroomsExitBeacon.WalkieStatic", 1, new byte[] { 1 });
+        messaging.Receive(WalkieMessage, 1, new byte[] { 1 });
         Assert.Contains("[Error: Pizza's Backrooms] Bad walkie static message", Game.TakeLog());
 
         messaging.sent.Clear();

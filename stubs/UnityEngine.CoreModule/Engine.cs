@@ -166,10 +166,10 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            foreach (MonoBehaviour b in Behaviours()) if (b.enabled) b.Call("Update");
+            foreach (MonoBehaviour b in Object.FindObjectsOfType(typeof(MonoBehaviour))) if (b.enabled) b.Call("Update");
             foreach (Coroutine c in Coroutine.running.ToArray()) c.Step();
             GUI.drawn.Clear();
-            foreach (MonoBehaviour b in Behaviours()) if (b.enabled) b.Call("OnGUI");
+            foreach (MonoBehaviour b in Object.FindObjectsOfType(typeof(MonoBehaviour))) if (b.enabled) b.Call("OnGUI");
         }
 
         public static void Frames(float seconds, float deltaTime)
@@ -191,15 +191,6 @@ namespace UnityEngine
                 go.destroyed = true;
                 GameObject.live.Remove(go);
             }
-        }
-
-        private static List<MonoBehaviour> Behaviours()
-        {
-            List<MonoBehaviour> all = new List<MonoBehaviour>();
-            foreach (GameObject go in GameObject.live.ToArray())
-                foreach (Component c in go.components)
-                    if (c is MonoBehaviour b && !b.destroyed) all.Add(b);
-            return all;
         }
     }
 
