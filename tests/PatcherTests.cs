@@ -37,7 +37,7 @@ public class PatcherTests
 
         BackroomsDunGenFixPatcher.Initialize();
         string log = Game.TakeLog();
-        Assert.Contains("[Info: BackroomsDunGenFix] Rewrote RealBackroomsPatch: Remote.Catch (2), Remote: 1 RPCs re-registered", log);
+        Assert.Contains("[Info: BackroomsDunGenFix] Rewrote RealBackroomsPatch: Remote.Catch (2), Base: 1 RPCs re-registered, Remote: 1 RPCs re-registered", log);
         Assert.DoesNotContain("Failed", log);
         Assert.True(File.Exists(mod + ".orig"));
         using (AssemblyDefinition rewritten = AssemblyDefinition.ReadAssembly(mod))
@@ -60,12 +60,12 @@ public class PatcherTests
         UnityEngine.GameObject spawned = new UnityEngine.GameObject("remote");
         NetworkBehaviour behaviour = (NetworkBehaviour)spawned.AddComponent(remote);
         spawned.AddComponent<NetworkObject>().Spawn();
-        Assert.Equal("Handler", behaviour.RpcHandlers[4242].Method.Name);
+        Assert.Equal(new uint[] { 4241, 4242 }, behaviour.RpcHandlers.Keys.OrderBy(k => k));
     }
 
     /// <summary>
     /// A wrapper mod built against the old game: KillPlayer with 4 arguments, bodyID as a
-    /// NetworkVariable, and an RPC registered through NetworkManager.__rpc_func_table.
+    /// NetworkVariable, and RPCs registered through NetworkManager.__rpc_func_table.
     /// </summary>
     private static void WriteOldBuild(string path, string name)
     {
@@ -73,7 +73,6 @@ public class PatcherTests
         ModuleDefinition m = assembly.MainModule;
         TypeReference player = m.ImportReference(typeof(PlayerControllerB));
         TypeReference ragdoll = m.ImportReference(typeof(RagdollGrabbableObject));
-        TypeReference manager = m.ImportReference(typeof(NetworkManager));
         TypeReference behaviour = m.ImportReference(typeof(NetworkBehaviour));
 
         MethodReference kill = new MethodReference("KillPlayer", m.TypeSystem.Void, player) { HasThis = true };
@@ -84,15 +83,29 @@ public class PatcherTests
         GenericInstanceType intVariable = variable.MakeGenericInstanceType(m.TypeSystem.Int32);
         MethodReference getValue = new MethodReference("get_Value", variable.GenericParameters[0], intVariable) { HasThis = true };
 
-        TypeDefinition type = new TypeDefinition("OldMod", "Remote", TypeAttributes.Public | TypeAttributes.Class, behaviour);
-        m.Types.Add(type);
-        MethodDefinition ctor = Method(type, ".ctor", MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, m.TypeSystem.Void);
-        Emit(ctor, OpCodes.Ldarg_0, OpCodes.Call, new MethodReference(".ctor", m.TypeSystem.Void, behaviour) { HasThis = true }, OpCodes.Ret);
-
+        // Remote derives from a network class of the mod's own, with RPCs of its own.
+        TypeDefinition type = NetworkType(m, "Remote", NetworkType(m, "Base", behaviour, 4241), 4242);
         MethodDefinition catchPlayer = Method(type, "Catch", MethodAttributes.Public | MethodAttributes.Static, m.TypeSystem.Int32, player, ragdoll);
         Emit(catchPlayer, OpCodes.Ldarg_0, OpCodes.Call, m.ImportReference(typeof(UnityEngine.Vector3).GetProperty("up").GetGetMethod()),
             OpCodes.Ldc_I4_1, OpCodes.Ldc_I4_1, OpCodes.Ldc_I4_0, OpCodes.Callvirt, kill,
             OpCodes.Ldarg_1, OpCodes.Ldfld, new FieldReference("bodyID", intVariable, ragdoll), OpCodes.Callvirt, getValue, OpCodes.Ret);
+
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        assembly.Write(path);
+    }
+
+    /// <summary>
+    /// A network class of the old build whose static Handler is registered under the hash through
+    /// NetworkManager.__rpc_func_table.
+    /// </summary>
+    private static TypeDefinition NetworkType(ModuleDefinition m, string name, TypeReference parent, int hash)
+    {
+        TypeReference manager = m.ImportReference(typeof(NetworkManager));
+        TypeReference behaviour = m.ImportReference(typeof(NetworkBehaviour));
+        TypeDefinition type = new TypeDefinition("OldMod", name, TypeAttributes.Public | TypeAttributes.Class, parent);
+        m.Types.Add(type);
+        MethodDefinition ctor = Method(type, ".ctor", MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, m.TypeSystem.Void);
+        Emit(ctor, OpCodes.Ldarg_0, OpCodes.Call, new MethodReference(".ctor", m.TypeSystem.Void, parent) { HasThis = true }, OpCodes.Ret);
 
         MethodDefinition handler = Method(type, "Handler", MethodAttributes.Private | MethodAttributes.Static, m.TypeSystem.Void, behaviour, m.ImportReference(typeof(FastBufferReader)));
         Emit(handler, OpCodes.Ret);
@@ -105,12 +118,10 @@ public class PatcherTests
         MethodReference add = new MethodReference("Add", m.TypeSystem.Void, table) { HasThis = true };
         add.Parameters.Add(new ParameterDefinition(dictionary.GenericParameters[0]));
         add.Parameters.Add(new ParameterDefinition(dictionary.GenericParameters[1]));
-        MethodDefinition register = Method(type, "InitializeRPCS_Remote", MethodAttributes.Assembly | MethodAttributes.Static, m.TypeSystem.Void);
-        Emit(register, OpCodes.Ldsfld, new FieldReference("__rpc_func_table", table, manager), OpCodes.Ldc_I4, 4242,
+        MethodDefinition register = Method(type, "InitializeRPCS_" + name, MethodAttributes.Assembly | MethodAttributes.Static, m.TypeSystem.Void);
+        Emit(register, OpCodes.Ldsfld, new FieldReference("__rpc_func_table", table, manager), OpCodes.Ldc_I4, hash,
             OpCodes.Ldnull, OpCodes.Ldftn, handler, OpCodes.Newobj, handlerCtor, OpCodes.Callvirt, add, OpCodes.Ret);
-
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        assembly.Write(path);
+        return type;
     }
 
     private static MethodDefinition Method(TypeDefinition type, string name, MethodAttributes attributes, TypeReference returns, params TypeReference[] parameters)

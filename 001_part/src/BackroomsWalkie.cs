@@ -34,6 +34,7 @@ public class BackroomsWalkie : MonoBehaviour
     private AudioClip staticClip;
     private bool localStatic;
     private WalkieTalkie localWalkie;
+    private int localId;
 
     public static void Init(GameObject host, ConfigFile cfg, ManualLogSource log)
     {
@@ -91,9 +92,10 @@ public class BackroomsWalkie : MonoBehaviour
         localStatic = on;
         localWalkie = on ? walkie : null;
 
-        PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
+        // The id is kept from the start, so the off-state still goes out once the local player is gone.
+        if (on) localId = (int)GameNetworkManager.Instance.localPlayerController.playerClientId;
         // The id is sent as a single byte, so it must stay within 0–255.
-        int id = (int)player.playerClientId;
+        int id = localId;
         // Applied locally first. Other peers reach Apply through OnMessage.
         Apply(id, on);
         Broadcast(id, on);

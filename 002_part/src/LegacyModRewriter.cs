@@ -22,7 +22,7 @@ public static class LegacyModRewriter
     public static string RewriteFile(string path, string managedDir, string coreDir)
     {
         // Only the known wrapper assemblies are rewritten.
-        var resolver = new DefaultAssemblyResolver();
+        using var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(managedDir);
         resolver.AddSearchDirectory(coreDir);
         resolver.AddSearchDirectory(Path.GetDirectoryName(path));
@@ -267,7 +267,7 @@ public static class LegacyModRewriter
 
         var handlerCtor = ctx.Import(handlerType, ".ctor");
         var register = ctx.Import(ctx.NetworkBehaviour, "__registerRpc");
-        var forward = ctx.Import(ctx.NetworkBehaviour, "__initializeRpcs");
+        var forward = new MethodReference("__initializeRpcs", module.TypeSystem.Void, type.BaseType) { HasThis = true };
 
         // With no NewSlot flag, this overrides the inherited virtual of the same name and
         // signature.
@@ -287,8 +287,8 @@ public static class LegacyModRewriter
             il.Emit(OpCodes.Call, register);
         }
         il.Emit(OpCodes.Ldarg_0);
-        // A non-virtual call runs NetworkBehaviour's implementation instead of recursing into this
-        // override.
+        // A non-virtual call through the direct base runs the nearest inherited implementation, so an
+        // intermediate base's own RPCs are registered too, instead of recursing into this override.
         il.Emit(OpCodes.Call, forward);
         il.Emit(OpCodes.Ret);
         type.Methods.Add(m2);
