@@ -37,7 +37,7 @@ public static class Loader
         foreach (string dll in BackroomsDunGenFixPatcher.TargetDLLs)
         {
             string path = Path.Combine(Paths.ManagedPath, dll);
-            DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+            using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
             resolver.AddSearchDirectory(Paths.ManagedPath);
             using (AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(path)), new ReaderParameters { AssemblyResolver = resolver }))
             {

@@ -15,12 +15,10 @@ using TypeAttributes = Mono.Cecil.TypeAttributes;
 
 public class PatcherTests
 {
-    private static string LaidOut()
+    private static void LaidOut()
     {
-        string root = Path.Combine(Path.GetTempPath(), "BackroomsDunGenFix-" + Guid.NewGuid().ToString("N"));
-        Loader.LayOut(root);
+        Loader.LayOut(Path.Combine(Path.GetTempPath(), "BackroomsDunGenFix-" + Guid.NewGuid().ToString("N")));
         Game.TakeLog();
-        return root;
     }
 
     // J6
@@ -153,7 +151,7 @@ public class PatcherTests
         LaidOut();
         Loader.RunPreloader();
         Assert.Contains("Forwarded 4 DunGen types from Assembly-CSharp to DunGen.dll", Game.TakeLog());
-        DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+        using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
         // Only Managed/: the test's own folder holds the unpatched Assembly-CSharp.
         resolver.RemoveSearchDirectory(".");
         resolver.RemoveSearchDirectory("bin");
