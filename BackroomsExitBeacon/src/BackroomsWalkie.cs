@@ -47,7 +47,7 @@ public class BackroomsWalkie : MonoBehaviour
 
         try
         {
-            HarmonyLib.Harmony harmony = new HarmonyLib.Harmony("private.BackroomsExitBeacon.Walkie");
+            Harmony harmony = new Harmony("private.BackroomsExitBeacon.Walkie");
             harmony.Patch(AccessTools.Method(typeof(WalkieTalkie), "SetLocalClientSpeaking"),
                 prefix: new HarmonyMethod(typeof(BackroomsWalkie), "SpeakingPrefix"));
             Log.LogInfo("Backrooms walkie static is " + (enabledCfg.Value ? "on" : "off"));
@@ -93,12 +93,11 @@ public class BackroomsWalkie : MonoBehaviour
         localWalkie = on ? walkie : null;
 
         // The id is kept from the start, so the off-state still goes out once the local player is gone.
-        if (on) localId = (int)GameNetworkManager.Instance.localPlayerController.playerClientId;
         // The id is sent as a single byte, so it must stay within 0–255.
-        int id = localId;
+        if (on) localId = (int)GameNetworkManager.Instance.localPlayerController.playerClientId;
         // Applied locally first. Other peers reach Apply through OnMessage.
-        Apply(id, on);
-        Broadcast(id, on);
+        Apply(localId, on);
+        Broadcast(localId, on);
 
         if (on) Log.LogInfo("Talking on a walkie from the Backrooms - sending static only");
     }

@@ -37,13 +37,13 @@ public static class MaskedToBackrooms
             var harmony = new Harmony("private.BackroomsExitBeacon.MaskedToBackrooms");
             // The Masked's killAnimation coroutine is where it calls
             // PlayerControllerB.KillPlayer.
-            var kill = AccessTools.Method(typeof(MaskedPlayerEnemy), "killAnimation", null, null);
+            var kill = AccessTools.Method(typeof(MaskedPlayerEnemy), "killAnimation");
             // killAnimation is a coroutine, so its body runs in the enumerator's MoveNext, and
             // that is the method patched here.
-            var next = AccessTools.EnumeratorMoveNext((MethodBase)kill);
+            var next = AccessTools.EnumeratorMoveNext(kill);
             harmony.Patch(next, transpiler: new HarmonyMethod(typeof(MaskedToBackrooms), "Transpiler"));
             // And it spawns the mimic in CreateMimicClientRpc.
-            var mimic = AccessTools.Method(typeof(MaskedPlayerEnemy), "CreateMimicClientRpc", null, null);
+            var mimic = AccessTools.Method(typeof(MaskedPlayerEnemy), "CreateMimicClientRpc");
             harmony.Patch(mimic, postfix: new HarmonyMethod(typeof(MaskedToBackrooms), "CreateMimicPostfix"));
             Log.LogInfo("Masked -> Backrooms is " + (enabled.Value ? "on (" + chance.Value + "%)" : "off"));
         }

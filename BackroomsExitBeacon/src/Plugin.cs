@@ -51,8 +51,8 @@ public class BeaconRunner : MonoBehaviour
     public static ConfigEntry<bool> showTip;
 
     // Reflection targets in the Backrooms assembly
-    private System.Type backroomsType;
-    private System.Type exitType;
+    private Type backroomsType;
+    private Type exitType;
     private FieldInfo instanceField;
     private FieldInfo widthField;
     private FieldInfo heightField;
