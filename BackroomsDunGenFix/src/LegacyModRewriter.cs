@@ -75,7 +75,7 @@ public static class LegacyModRewriter
                 if (!File.Exists(dest)) File.WriteAllBytes(dest, bytes);
                 File.WriteAllBytes(path, outMs.ToArray());
             }
-            return asm.Name.Name + ": " + string.Join(", ", log.ToArray());
+            return asm.Name.Name + ": " + string.Join(", ", log);
         }
     }
 
@@ -220,9 +220,8 @@ public static class LegacyModRewriter
         // that pointed at the old call land at the start of the new sequence.
         ins.OpCode = replacement[0].OpCode;
         ins.Operand = replacement[0].Operand;
-        int b = 1;
         Instruction cur = ins;
-        for (; b < replacement.Length; b++)
+        for (int b = 1; b < replacement.Length; b++)
         {
             il.InsertAfter(cur, replacement[b]);
             cur = replacement[b];
@@ -271,9 +270,9 @@ public static class LegacyModRewriter
 
         // With no NewSlot flag, this overrides the inherited virtual of the same name and
         // signature.
-        var m2 = new MethodDefinition("__initializeRpcs",
+        var initializer = new MethodDefinition("__initializeRpcs",
             MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig, module.TypeSystem.Void);
-        var il = m2.Body.GetILProcessor();
+        var il = initializer.Body.GetILProcessor();
         foreach (var kv in found)
         {
             il.Emit(OpCodes.Ldarg_0);
@@ -291,7 +290,7 @@ public static class LegacyModRewriter
         // intermediate base's own RPCs are registered too, instead of recursing into this override.
         il.Emit(OpCodes.Call, forward);
         il.Emit(OpCodes.Ret);
-        type.Methods.Add(m2);
+        type.Methods.Add(initializer);
         return found.Count;
     }
 
