@@ -21,7 +21,6 @@ public class PatcherTests
         Game.TakeLog();
     }
 
-    // J6
     [Fact]
     public void RewritesOldBuildsOfTheWrapperModsOnce()
     {
@@ -144,7 +143,6 @@ public class PatcherTests
         }
     }
 
-    // J7
     [Fact]
     public void ForwardsEachPublicDunGenTypeFromAssemblyCSharpOnce()
     {

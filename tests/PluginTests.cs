@@ -14,7 +14,6 @@ public class PluginTests
     /// <summary>Loads the plugin before the first test and starts each test with an empty log.</summary>
     public PluginTests() { Game.TakeLog(); }
 
-    // J1
     [Fact]
     public void LoadsWithItsPatchesOnAPersistentHiddenHost()
     {
@@ -26,7 +25,6 @@ public class PluginTests
         Assert.Same(BackroomsWalkie.Instance, runner.GetComponent<BackroomsWalkie>());
     }
 
-    // J2
     [Fact]
     public void RevealsTheNearestExitOnceAnIntervalForItsDuration()
     {
@@ -67,7 +65,6 @@ public class PluginTests
         Assert.Empty(GUI.drawn);
     }
 
-    // J3
     [Fact]
     public void MaskedKillSendsTheOwnedPlayerToTheBackroomsAlive()
     {
@@ -128,7 +125,6 @@ public class PluginTests
         Assert.Equal(Game.Inside, me.transform.position);
     }
 
-    // J4
     [Fact]
     public void MasksDropWhereThePlayerStoodOnTheBackroomsTeleport()
     {
@@ -163,7 +159,6 @@ public class PluginTests
         Assert.Same(mask, me.ItemSlots[1]);
     }
 
-    // J5
     [Fact]
     public void TalkingFromTheBackroomsSendsOnlyStatic()
     {
